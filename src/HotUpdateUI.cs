@@ -140,6 +140,7 @@ public class HotUpdateUI : MonoBehaviour
 
     public void SetStatusTxtEnabled(bool enabled)
     {
+        statusTxt.enabled = enabled;
     }
 
     public void SetUpdateProTxt(string pro)

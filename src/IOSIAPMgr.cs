@@ -124,7 +124,7 @@ public class IOSIAPMgr : MonoBehaviour
 
 	public void BuyProcuctFailedCallBack(string str)
 	{
-
+		Debug.Log("失败之后的回调============================================"+str);
 	}
 	#endregion
 	public string getVoucher()

@@ -1,0 +1,9 @@
+namespace LuaFramework
+{
+    /// <summary>
+    /// 界面脚本的基类
+    /// </summary>
+    public class View : Base
+    {
+    }
+}
