@@ -136,7 +136,7 @@ namespace LuaFramework
                     if (m_results.Count == 0) return;
                     result = m_results.Dequeue();
                 }
-                if (result.Key != null) result.Key(result.Value);
+                result.Key(result.Value);
             }
         }
     }
