@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using LuaFramework;
 using Microsoft.AspNetCore.Builder;
 using UnityEngine;
@@ -58,15 +59,21 @@ public class HotUpdateTests
     }
 
     [Fact]
-    public void Job3_MissingFilesListGivesTheRetryPanel()
+    public void Job3_MissingFilesListGivesTheRetryPanelAndRetryChecksAgain()
     {
-        string root = Play.Publish("2");
-        File.Delete(root + "/luaframework/testAndroid/files.txt");
+        string root = Play.Publish("2", ("lua/Main.lua", Play.MainLua("v2")));
+        string list = root + "/luaframework/testAndroid/files.txt";
+        byte[] files = File.ReadAllBytes(list);
+        File.Delete(list);
         using WebApplication server = Play.Serve(root);
         HotUpdateUI ui = Play.NewScene(Play.NewFolder());
 
         Assert.True(Play.RunUntil(() => ui.updateTipPanel.activeSelf));
         Play.AssertRetryPanel(ui);
+        File.WriteAllBytes(list, files);
+        ui.RetryUpdate(); // 重新检查
+        Assert.True(Play.RunUntil(() => ui.updateTipPanel.activeSelf));
+        Assert.StartsWith("检查更新完成", ui.updateTips.text);
     }
 
     [Fact]
@@ -114,6 +121,41 @@ public class HotUpdateTests
         Application.internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
         ui.RetryUpdate();
         Assert.True(Play.RunUntil(() => ui.statusTxt.text == "v2"));
+    }
+
+    [Fact]
+    public async Task Job3_DownloadKeepsTheWholeBodyAndACutOneIsResumedOnRetry()
+    {
+        string file = Play.NewFolder() + "/data.bin", url = "http://updates.example/data.bin";
+        Task server = Play.Answer("HTTP/1.1 200 OK\r\nConnection: close\r\n\r\n0123456789", // 没有 Content-Length
+            "HTTP/1.1 200 OK\r\nContent-Length: 10\r\n\r\n01234", // 下到一半断了
+            "HTTP/1.1 206 Partial Content\r\nContent-Range: bytes 5-9/10\r\nContent-Length: 5\r\n\r\n56789");
+        new DownloadItem().downloadItem(url, file + ".tmp", file, null);
+        Assert.Equal("0123456789", File.ReadAllText(file));
+
+        File.Delete(file);
+        Assert.ThrowsAny<IOException>(() => new DownloadItem().downloadItem(url, file + ".tmp", file, null));
+        Assert.False(File.Exists(file));
+        new DownloadItem().downloadItem(url, file + ".tmp", file, null);
+        Assert.Equal("0123456789", File.ReadAllText(file));
+        await server.WaitAsync(TimeSpan.FromSeconds(5));
+    }
+
+    [Fact]
+    public void Job3_LosingTheNetworkOutsideTheDownloadLeavesTheScreenAlone()
+    {
+        using WebApplication server = Play.Serve(Play.Publish("2", ("lua/Main.lua", Play.MainLua("v2"))));
+        HotUpdateUI ui = Play.UpdateTip(Play.NewFolder());
+
+        Application.internetReachability = NetworkReachability.NotReachable;
+        Play.RunUntil(() => false, 0.2);
+        Assert.True(ui.updateTipPanel.transform.Find("btnOk").gameObject.activeSelf); // 还是更新提示
+        Application.internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
+        ui.SureUpdate();
+        Assert.True(Play.RunUntil(() => ui.statusTxt.text == "v2"));
+        Application.internetReachability = NetworkReachability.NotReachable;
+        Play.RunUntil(() => false, 0.2);
+        Assert.False(ui.updateTipPanel.activeSelf); // 更新完了，不再弹重试
     }
 
     [Fact]

@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using LuaFramework;
 using Microsoft.AspNetCore.Builder;
 using UnityEngine;
@@ -41,6 +42,27 @@ public static class Play
     public static string NewFolder() { return Directory.CreateTempSubdirectory("hotupdate").FullName; }
 
     public static WebApplication Serve(string folder) { return UpdateServer.Start(folder, Port); }
+
+    /// <summary>Answers the requests on the port HTTP_PROXY names, one connection each, with these raw responses.</summary>
+    public static Task Answer(params string[] responses)
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, Port);
+        listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+        listener.Start();
+        return Task.Run(() =>
+        {
+            foreach (string response in responses)
+            {
+                using TcpClient client = listener.AcceptTcpClient();
+                NetworkStream stream = client.GetStream();
+                string request = string.Empty;
+                int b;
+                while (!request.EndsWith("\r\n\r\n") && (b = stream.ReadByte()) >= 0) request += (char)b;
+                stream.Write(Encoding.ASCII.GetBytes(response));
+            }
+            listener.Stop();
+        });
+    }
 
     public static HotUpdateUI NewScene(string data, bool ios = false, bool verify = false)
     {

@@ -65,33 +65,47 @@ namespace LuaFramework
                 oFs = new FileStream(stempUrl, FileMode.Create, FileAccess.Write);
             }
 
-            //Response components.  
-            HttpWebResponse oResponse = (HttpWebResponse)oRequest.GetResponse();
-            Stream stream = oResponse.GetResponseStream();
-            //总长度
-            m_fileLength = oResponse.ContentLength + m_currentLength;
-            Boolean downloadReady = true;
-            int n;
-            int hbs = 20480;
-            while (m_currentLength < m_fileLength)
+            HttpWebResponse oResponse = null;
+            Stream stream = null;
+            try
             {
-                Byte[] buffer = new Byte[hbs];
+                //Response components.  
+                oResponse = (HttpWebResponse)oRequest.GetResponse();
+                stream = oResponse.GetResponseStream();
+                //总长度，服务器没给长度（-1）时读到结尾为止
+                m_fileLength = oResponse.ContentLength < 0 ? -1 : oResponse.ContentLength + m_currentLength;
+                Boolean downloadReady = true;
+                int n;
+                int hbs = 20480;
+                while (m_fileLength < 0 || m_currentLength < m_fileLength)
+                {
+                    Byte[] buffer = new Byte[hbs];
 
-                if (stream.CanRead)
-                {
-                    n = stream.Read(buffer, 0, buffer.Length);
-                    m_currentLength += n;
-                    oFs.Write(buffer, 0, n);
+                    if (stream.CanRead)
+                    {
+                        n = stream.Read(buffer, 0, buffer.Length);
+                        if (n == 0)
+                        {
+                            if (m_fileLength < 0) break;
+                            throw new IOException("下载未完成连接就断了");   //临时文件留着，下次续传
+                        }
+                        m_currentLength += n;
+                        oFs.Write(buffer, 0, n);
+                    }
+                    else
+                    {
+                        break;
+                    }
                 }
-                else
-                {
-                    break;
-                }
+                downloadReady = false;
             }
-            downloadReady = false;
-            oResponse.Close();
-            stream.Close();
-            oFs.Close();
+            finally
+            {
+                //出错时也要关掉，不然临时文件一直被占着，重试时打不开
+                if (oResponse != null) oResponse.Close();
+                if (stream != null) stream.Close();
+                oFs.Close();
+            }
             //转移文件
             File.Move(stempUrl, localUrl);
             if (callBack != null)

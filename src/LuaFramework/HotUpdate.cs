@@ -86,11 +86,12 @@ namespace LuaFramework
             if (Application.internetReachability == NetworkReachability.NotReachable)
             {
                 Debug.Log("现在没网了，更新个jb");
-                if (m_bUpdating)
+                //只在下载中断网时报一次，重试后再断网再报
+                if (m_bUpdating && !m_bSecondUpdate)
                 {
                     m_bSecondUpdate = true;
+                    DownloadIllegal();
                 }
-                DownloadIllegal();
                 return;
             }
 
@@ -244,7 +245,7 @@ namespace LuaFramework
             string dataPath = Util.DataPath;
             string message = string.Empty;
             //添加随机数，不使用缓存
-            string random = System.DateTime.Now.ToString("yyyymmddhhmmss");
+            string random = System.DateTime.Now.ToString("yyyyMMddHHmmss");
             string listUrl = url + "files.txt?v=" + random;//获取文件的名字和大小列表
 
             //文件协助器
@@ -385,6 +386,10 @@ namespace LuaFramework
             {
                 StartCoroutine(UpdateFiles());
             }
+            else
+            {
+                CheckUpdate();  //检查阶段就失败了，重新检查
+            }
         }
 
         IEnumerator UpdateFiles()
@@ -396,6 +401,7 @@ namespace LuaFramework
             if (urlList.Count == 0)
             {
                 Debug.LogWarning("下载完成");
+                m_bUpdating = false;
                 PlayerPrefs.SetString("clientVersion", serverResVersion);
                 hotUpdateUI.GameStartUp();
                 yield break;
