@@ -9,11 +9,11 @@ using Microsoft.AspNetCore.Builder;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 1-5: the hot update from the screen's start, over the update server stand-in.</summary>
+/// <summary>The hot update from the screen's start, over the update server stand-in.</summary>
 public class HotUpdateTests
 {
     [Fact]
-    public void Job1_SameVersionStartsTheGameWithoutUpdating()
+    public void SameVersionStartsTheGameWithoutUpdating()
     {
         string data = Play.NewFolder();
         Play.Put(data, "lua/Main.lua", Play.MainLua("started"));
@@ -31,7 +31,7 @@ public class HotUpdateTests
     }
 
     [Fact]
-    public void Job2_UpdatesOnlyChangedFilesOneByOneThenStartsTheNewLua()
+    public void UpdatesOnlyChangedFilesOneByOneThenStartsTheNewLua()
     {
         byte[] same = Encoding.UTF8.GetBytes("-- 没变的文件"), big = new byte[1536 * 1024];
         new Random(1).NextBytes(big);
@@ -59,7 +59,7 @@ public class HotUpdateTests
     }
 
     [Fact]
-    public void Job3_MissingFilesListGivesTheRetryPanelAndRetryChecksAgain()
+    public void MissingFilesListGivesTheRetryPanelAndRetryChecksAgain()
     {
         string root = Play.Publish("2", ("lua/Main.lua", Play.MainLua("v2")));
         string list = root + "/luaframework/testAndroid/files.txt";
@@ -77,7 +77,7 @@ public class HotUpdateTests
     }
 
     [Fact]
-    public void Job3_MissingFileGivesTheRetryPanelAndRetryCompletesOnceItIsThere()
+    public void MissingFileGivesTheRetryPanelAndRetryCompletesOnceItIsThere()
     {
         string root = Play.Publish("2", ("lua/Main.lua", Play.MainLua("v2")));
         string file = root + "/luaframework/testAndroid/lua/Main.lua";
@@ -95,7 +95,7 @@ public class HotUpdateTests
     }
 
     [Fact]
-    public void Job3_PartialTempFileIsResumedWithARangeRequest()
+    public void PartialTempFileIsResumedWithARangeRequest()
     {
         byte[] content = Enumerable.Range(0, 1000).Select(i => (byte)(i % 251 + 1)).ToArray();
         using WebApplication server = Play.Serve(Play.Publish("2", ("lua/Main.lua", Play.MainLua("v2")), ("res/data.bin", content)));
@@ -109,7 +109,7 @@ public class HotUpdateTests
     }
 
     [Fact]
-    public void Job3_NoNetworkGivesTheRetryPanelAndRetryResumesTheDownload()
+    public void NoNetworkGivesTheRetryPanelAndRetryResumesTheDownload()
     {
         using WebApplication server = Play.Serve(Play.Publish("2", ("lua/Main.lua", Play.MainLua("v2"))));
         HotUpdateUI ui = Play.UpdateTip(Play.NewFolder());
@@ -124,7 +124,7 @@ public class HotUpdateTests
     }
 
     [Fact]
-    public async Task Job3_DownloadKeepsTheWholeBodyAndACutOneIsResumedOnRetry()
+    public async Task DownloadKeepsTheWholeBodyAndACutOneIsResumedOnRetry()
     {
         string file = Play.NewFolder() + "/data.bin", url = "http://updates.example/data.bin";
         Task server = Play.Answer("HTTP/1.1 200 OK\r\nConnection: close\r\n\r\n0123456789", // 没有 Content-Length
@@ -142,7 +142,7 @@ public class HotUpdateTests
     }
 
     [Fact]
-    public void Job3_LosingTheNetworkOutsideTheDownloadLeavesTheScreenAlone()
+    public void LosingTheNetworkOutsideTheDownloadLeavesTheScreenAlone()
     {
         using WebApplication server = Play.Serve(Play.Publish("2", ("lua/Main.lua", Play.MainLua("v2"))));
         HotUpdateUI ui = Play.UpdateTip(Play.NewFolder());
@@ -159,7 +159,7 @@ public class HotUpdateTests
     }
 
     [Fact]
-    public void Job4_CancelOnTheTipQuitsThePlayer()
+    public void CancelOnTheTipQuitsThePlayer()
     {
         using WebApplication server = Play.Serve(Play.Publish("2", ("lua/Main.lua", Play.MainLua("v2"))));
         HotUpdateUI ui = Play.UpdateTip(Play.NewFolder());
@@ -169,7 +169,7 @@ public class HotUpdateTests
     }
 
     [Fact]
-    public void Job5_IosWithoutAnAnswerStartsTheGame()
+    public void IosWithoutAnAnswerStartsTheGame()
     {
         string data = Play.NewFolder();
         Play.Put(data, "lua/Main.lua", Play.MainLua("started"));
@@ -179,7 +179,7 @@ public class HotUpdateTests
     }
 
     [Fact]
-    public void Job5_IosComparesTheIosVersion()
+    public void IosComparesTheIosVersion()
     {
         string root = Play.Publish("2", ("lua/Main.lua", Play.MainLua("v2")));
         File.WriteAllText(root + "/luaframework/testAndroidVersion.txt", "1");

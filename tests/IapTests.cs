@@ -5,7 +5,7 @@ using LuaFramework;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Job 9: IOSIAPMgr over the purchase plug-in stand-in, and the receipt reaching the Lua shop.</summary>
+/// <summary>IOSIAPMgr over the purchase plug-in stand-in, and the receipt reaching the Lua shop.</summary>
 public class IapTests
 {
     [DllImport("__Internal")]
@@ -16,7 +16,7 @@ public class IapTests
     static string Calls() { return Marshal.PtrToStringUTF8(IAPStandIn_Calls()); }
 
     [Fact]
-    public void Job9_InitsThePluginThenAsksForTheProductsOnlyWhenTheStoreIsOpen()
+    public void InitsThePluginThenAsksForTheProductsOnlyWhenTheStoreIsOpen()
     {
         FrameLoop.Reset();
         int before = Calls().Length;
@@ -35,7 +35,7 @@ public class IapTests
     }
 
     [Fact]
-    public void Job9_ReceiptIsKeptAndReachesTheLuaShopOnceTheGameRuns()
+    public void ReceiptIsKeptAndReachesTheLuaShopOnceTheGameRuns()
     {
         string data = Play.NewFolder();
         foreach (string file in Directory.GetFiles(Play.Sample + "/luaframework/testAndroid/lua"))

@@ -5,11 +5,11 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Jobs 6-8: the screen's panels, DragScript and EventPass.</summary>
+/// <summary>The screen's panels, DragScript and EventPass.</summary>
 public class ScreenTests
 {
     [Fact]
-    public void Job6_PanelsShowTheBarFillItAndMoveTheTortoise()
+    public void PanelsShowTheBarFillItAndMoveTheTortoise()
     {
         HotUpdateUI ui = Play.NewScene(Play.NewFolder());
         FrameLoop.Step();
@@ -28,7 +28,7 @@ public class ScreenTests
     }
 
     [Fact]
-    public void Job6_VerifyModeHidesTheBarAndShowsATipEverySecondStep()
+    public void VerifyModeHidesTheBarAndShowsATipEverySecondStep()
     {
         HotUpdateUI ui = Play.NewScene(Play.NewFolder(), verify: true);
         FrameLoop.Step();
@@ -41,7 +41,7 @@ public class ScreenTests
     }
 
     [Fact]
-    public void Job6_StartButtonHideSelfStatusTextAndMusic()
+    public void StartButtonHideSelfStatusTextAndMusic()
     {
         string data = Play.NewFolder();
         HotUpdateUI ui = Play.NewScene(data);
@@ -65,7 +65,7 @@ public class ScreenTests
     }
 
     [Fact]
-    public void Job7_DragMovesTheBackgroundWithinItsEdgesFromWhereItStopped()
+    public void DragMovesTheBackgroundWithinItsEdgesFromWhereItStopped()
     {
         FrameLoop.Reset();
         GameObject bg = new GameObject("bg");
@@ -101,7 +101,7 @@ public class ScreenTests
     }
 
     [Fact]
-    public void Job8_OverlayPassesPointerEventsToTheTopObjectOfTheTargetNameOnly()
+    public void OverlayPassesPointerEventsToTheTopObjectOfTheTargetNameOnly()
     {
         FrameLoop.Reset();
         new GameObject("EventSystem").AddComponent<EventSystem>();
