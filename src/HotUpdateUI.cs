@@ -151,7 +151,7 @@ public class HotUpdateUI : MonoBehaviour
     public void ShowUpdateTip(HotUpdate hotUpdate, string tip)
     {
         m_HotUpdate = hotUpdate;
-        updateTips.text = @tip;
+        updateTips.text = tip;
         updateTipPanel.SetActive(true);
         // The panel must have children named "btnOk" and "btnRetry", or gameObject is read from
         // null.
@@ -201,7 +201,7 @@ public class HotUpdateUI : MonoBehaviour
         // Tortoise x is bar width times fraction plus its start x: with a width of 600, 0.5 and a
         // start of -300 it sits at 0.
         imgTortoise.transform.localPosition = new Vector3(
-            updatePro.rectTransform.sizeDelta.x * (float)System.Convert.ToDouble(value) + tortoisePosXZero, v3.y, v3.z);
+            updateProWidth * (float)value + tortoisePosXZero, v3.y, v3.z);
     }
 
     public void LoadPanel(float currentPro, float totalCount)

@@ -98,8 +98,7 @@ public class IOSIAPMgr : MonoBehaviour
 	/// </summary>
 	public bool IsProductVailable()
 	{
-		bool anwser = IsProductAvailable();
-		return anwser;
+		return IsProductAvailable();
 	}
 
 	/// <summary>

@@ -57,7 +57,7 @@ namespace LuaFramework
                 m_currentLength = oFs.Length; //设置需要下载大小
                 oFs.Seek(m_currentLength, SeekOrigin.Current); //设置每次下载间隔位置
                 //设置续传起始与结束点
-                oRequest.AddRange((int)m_currentLength);
+                oRequest.AddRange(m_currentLength);
             }
             else
             {
@@ -74,12 +74,11 @@ namespace LuaFramework
                 stream = oResponse.GetResponseStream();
                 //总长度，服务器没给长度（-1）时读到结尾为止
                 m_fileLength = oResponse.ContentLength < 0 ? -1 : oResponse.ContentLength + m_currentLength;
-                Boolean downloadReady = true;
                 int n;
-                int hbs = 20480;
+                int bufferSize = 20480;
                 while (m_fileLength < 0 || m_currentLength < m_fileLength)
                 {
-                    Byte[] buffer = new Byte[hbs];
+                    Byte[] buffer = new Byte[bufferSize];
 
                     if (stream.CanRead)
                     {
@@ -97,7 +96,6 @@ namespace LuaFramework
                         break;
                     }
                 }
-                downloadReady = false;
             }
             finally
             {
